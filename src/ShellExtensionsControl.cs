@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Foundation;
+using ShellExtension.Data;
+using Utilities.Interfaces;
+
+namespace Utilities.MacOS
+{
+	/// <summary>
+	/// Controls the Finder overlay extension bundled inside the app. Messages go out as distributed
+	/// notifications named "&lt;bundle id&gt;.ssfo", and the first letter of each payload picks its
+	/// kind: R, S, P or U.
+	/// </summary>
+	public class ShellExtensionsControl : IShellExtensionsControl
+	{
+		private static string _identifier;
+		
+		public string GetOverlayIdentiefier()
+		{
+			// The bundle id is read once from the extension's Info.plist and then cached for the
+			// whole process. A failed read returns empty and is tried again on the next call.
+			if((string.IsNullOrEmpty(ShellExtensionsControl._identifier)))
+				ShellExtensionsControl._identifier = Installer.RunCommand ("defaults", string.Format ("read '{0}/Contents/Resources/SyncStatusFileOverlay.appex/Contents/Info' CFBundleIdentifier", (object)NSBundle.MainBundle.BundlePath), true, true);
+			return ShellExtensionsControl._identifier;
+		}
+
+		public void NotifNewFileserver ()
+		{
+			((NSDistributedNotificationCenter)NSDistributedNotificationCenter.DefaultCenter).PostNotificationName(string.Format("{0}.ssfo", (object) this.GetOverlayIdentiefier()), "R");
+		}
+
+		/// <summary>
+		/// Payload "S&lt;status number&gt;-&lt;path&gt;". For example, status 2 on /a gives
+		/// "S2-/a".
+		/// </summary>
+		public void SendStatus (string path, Status status)
+		{
+			((NSDistributedNotificationCenter)NSDistributedNotificationCenter.DefaultCenter).PostNotificationName(string.Format("{0}.ssfo", (object) this.GetOverlayIdentiefier()), string.Format("S{0}-{1}", (object) (int) status, (object) path));
+		}
+
+		public void SendPaths (string[] paths)
+		{
+			((NSDistributedNotificationCenter)NSDistributedNotificationCenter.DefaultCenter).PostNotificationName(string.Format("{0}.ssfo", (object) this.GetOverlayIdentiefier()), string.Format("P{0}", (object) string.Join(";", paths)));
+		}
+
+		/// <summary>
+		/// Settings are sent as "Name:Value" pairs joined by ';'. A ';' or ':' inside a name or
+		/// value would blur this format.
+		/// </summary>
+		public void SendSettings (ShellSetting[] settings)
+		{
+			((NSDistributedNotificationCenter)NSDistributedNotificationCenter.DefaultCenter).PostNotificationName(string.Format("{0}.ssfo", (object) this.GetOverlayIdentiefier()), string.Format("U{0}", (object) string.Join(";", ((IEnumerable<ShellSetting>)settings).Select<ShellSetting, string>((Func<ShellSetting, string>) (s => string.Format("{0}:{1}", (object) s.Name, (object) s.Value))))));
+		}
+
+		public void StartOverlay ()
+		{
+			if (!Utilities.SendMessage.CanSendMessage)
+				return;
+			string overlayIdentiefier = this.GetOverlayIdentiefier();
+			string s = Installer.RunCommand("pluginkit", string.Format("-m -v -i '{0}'", (object) overlayIdentiefier), true, true);
+			// If the extension is not registered, it is added from the app bundle. If it is
+			// registered, it is only enabled when pluginkit lists it with a leading '-'.
+			if (s.Contains("(no matches)"))
+			{
+				Installer.RunCommand("pluginkit", string.Format("-a '{0}/Contents/Resources/SyncStatusFileOverlay.appex'", (object) NSBundle.MainBundle.BundlePath), true, true);
+			}
+			else
+			{
+				if (!s.StartsWith("-"))
+					return;
+				Installer.RunCommand("pluginkit", string.Format("-e use -i '{0}'", (object) overlayIdentiefier), true, true);
+			}
+		}
+
+		public void StopOverlay ()
+		{
+			if (!Utilities.SendMessage.CanSendMessage)
+				return;
+			Installer.RunCommand("pluginkit", string.Format("-e ignore -i '{0}'", (object) this.GetOverlayIdentiefier()), true, true);
+		}
+	}
+}
