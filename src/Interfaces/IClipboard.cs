@@ -1,0 +1,7 @@
+namespace Utilities.Interfaces
+{
+	public interface IClipboard
+	{
+		void SetText(string pValue);
+	}
+}

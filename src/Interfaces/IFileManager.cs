@@ -1,0 +1,7 @@
+namespace Utilities.Interfaces
+{
+	public interface IFileManager
+	{
+		void open(string pPath);
+	}
+}

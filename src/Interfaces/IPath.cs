@@ -1,0 +1,7 @@
+namespace Utilities.Interfaces
+{
+	public interface IPath
+	{
+		string expandShortPathName(string pShortName);
+	}
+}

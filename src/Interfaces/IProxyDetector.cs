@@ -1,0 +1,9 @@
+using System.Net;
+
+namespace Utilities.Interfaces
+{
+	public interface IProxyDetector
+	{
+		WebProxy detect(string pUrl, bool pUseAutodetect);
+	}
+}

@@ -1,0 +1,7 @@
+namespace Utilities.Interfaces
+{
+	public interface IReboot
+	{
+		void DoReboot();
+	}
+}

@@ -1,0 +1,7 @@
+namespace Utilities.Interfaces
+{
+	public interface ISSLValidator
+	{
+		void init();
+	}
+}

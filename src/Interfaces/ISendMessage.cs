@@ -1,0 +1,11 @@
+namespace Utilities.Interfaces
+{
+	public interface ISendMessage
+	{
+		void RefreshExplorer();
+
+		void RefreshExplorer(string path);
+
+		void RefreshExplorerDrivers(string path);
+	}
+}

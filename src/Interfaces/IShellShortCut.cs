@@ -1,0 +1,7 @@
+namespace Utilities.Interfaces
+{
+	public interface IShellShortCut
+	{
+		void CreateShortCut(string pShortCut, string pCurrentPath, string pIconFilename);
+	}
+}

@@ -1,0 +1,12 @@
+namespace ShellExtension.Data
+{
+	/// <summary>
+	/// One setting sent to the Finder overlay.
+	/// </summary>
+	public class ShellSetting
+	{
+		public string Name { get; set; }
+
+		public string Value { get; set; }
+	}
+}
