@@ -175,13 +175,12 @@ namespace Utilities.MacOS {
             process.StartInfo.Arguments = string.Format("{0} '{1}'", isReadOnly ? "start" : "stop", EscapeSingleQuoted(path));
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardError = true;
-            // Output is redirected, but BeginOutputReadLine and BeginErrorReadLine are never
-            // called, so these handlers never fire here.
             process.StartInfo.RedirectStandardOutput = true;
             process.OutputDataReceived += p_OutputDataReceived;
             process.ErrorDataReceived += p_ErrorDataReceived;
             Log.DebugFormat("Starting process: {0} '{1}'", process.StartInfo.FileName, process.StartInfo.Arguments);
             process.Start();
+            process.BeginOutputReadLine(); process.BeginErrorReadLine();
             // Blocks until the helper exits. Its exit code is not checked.
             process.WaitForExit();
 		}
@@ -217,6 +216,7 @@ namespace Utilities.MacOS {
             process.ErrorDataReceived += p_ErrorDataReceived;
             Log.DebugFormat("Starting process: {0} '{1}'", process.StartInfo.FileName, process.StartInfo.Arguments);
             process.Start();
+            process.BeginOutputReadLine(); process.BeginErrorReadLine();
             process.WaitForExit();
 
 		}
@@ -240,6 +240,7 @@ namespace Utilities.MacOS {
                 process.ErrorDataReceived += p_ErrorDataReceived;
                 Log.DebugFormat("Starting process: {0} '{1}'", process.StartInfo.FileName, process.StartInfo.Arguments);
                 process.Start();
+                process.BeginOutputReadLine(); process.BeginErrorReadLine();
                 process.WaitForExit();
             }
         }
@@ -261,6 +262,7 @@ namespace Utilities.MacOS {
                 process.ErrorDataReceived += p_ErrorDataReceived;
                 Log.DebugFormat("Starting process: {0} '{1}'", process.StartInfo.FileName, process.StartInfo.Arguments);
                 process.Start();
+                process.BeginOutputReadLine(); process.BeginErrorReadLine();
                 process.WaitForExit();
             }
         }
@@ -280,12 +282,11 @@ namespace Utilities.MacOS {
                 process.ErrorDataReceived += p_ErrorDataReceived;
                 Log.DebugFormat("Starting process: {0} '{1}'", process.StartInfo.FileName, process.StartInfo.Arguments);
                 process.Start();
+                process.BeginOutputReadLine(); process.BeginErrorReadLine();
                 process.WaitForExit();
 
                 process = new Process();
-                // This second call uses a path relative to the working directory, not the bundle
-                // path held in ReadonlyHelper.
-                process.StartInfo.FileName = @"./ReadonlyHelper"; 
+                process.StartInfo.FileName = ReadonlyHelper;
                 // The asterisk is inside single quotes, so the helper gets it literally rather
                 // than as a shell-expanded list.
                 process.StartInfo.Arguments = string.Format("stop '{0}/*'", EscapeSingleQuoted(path));
@@ -296,6 +297,7 @@ namespace Utilities.MacOS {
                 process.ErrorDataReceived += p_ErrorDataReceived;
                 Log.DebugFormat("Starting process: {0} '{1}'", process.StartInfo.FileName, process.StartInfo.Arguments);
                 process.Start();
+                process.BeginOutputReadLine(); process.BeginErrorReadLine();
                 process.WaitForExit();
             }
             else
@@ -310,6 +312,7 @@ namespace Utilities.MacOS {
                 process.ErrorDataReceived += p_ErrorDataReceived;
                 Log.DebugFormat("Starting process: {0} '{1}'", process.StartInfo.FileName, process.StartInfo.Arguments);
                 process.Start();
+                process.BeginOutputReadLine(); process.BeginErrorReadLine();
                 process.WaitForExit();
             }
         }

@@ -22,6 +22,20 @@ namespace Utilities.MacOS.Tests
 			Directory.Delete(Path, true);
 		}
 
+		/// <summary>What the action writes to standard error, where the plain stand-ins write.</summary>
+		public static string CaptureError(Action pAction)
+		{
+			var tOld = Console.Error;
+			var tError = new StringWriter();
+			Console.SetError(tError);
+			try {
+				pAction();
+			} finally {
+				Console.SetError(tOld);
+			}
+			return tError.ToString();
+		}
+
 		/// <summary>Runs a command and returns its standard output.</summary>
 		public static string Run(string pCommand, string pArguments)
 		{
