@@ -10,7 +10,7 @@ namespace Utilities.MacOS
 	/// </summary>
 	public class SendMessage : ISendMessage
 	{
-		private static readonly ILog log = LogManager.GetLogger(typeof(ProxyDetector));
+		private static readonly ILog log = LogManager.GetLogger(typeof(SendMessage));
 		
 		private ShellExtensionsControl _shellExtensionControl = new ShellExtensionsControl();
 
