@@ -75,9 +75,7 @@ namespace Utilities.MacOS {
         public List<string> getUnusedDrives() {
             List<string> UnusedDrives = new List<string>();
             for (int i = 0; i < 20 /*max drives ok to.*/; i++) {
-                // GetMountDir already ends in a separator, so the result contains a double slash,
-                // for example "/Users/x/App//Mountpoint3".
-                string MountPointToCheck = string.Format("{0}/Mountpoint{1}", Utilities.FileSystem.GetMountDir(), i);
+                string MountPointToCheck = string.Format("{0}Mountpoint{1}", Utilities.FileSystem.GetMountDir(), i);
                 if (!Directory.Exists(MountPointToCheck)) {
                     UnusedDrives.Add(MountPointToCheck);
                 }

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Foundation;
@@ -90,12 +91,29 @@ namespace AppKit
 			}
 		}
 
+		[StructLayout (LayoutKind.Sequential)]
+		private struct PollFd
+		{
+			public int Fd;
+			public short Events;
+			public short Revents;
+		}
+
+		[DllImport ("libc")]
+		private static extern int open (string pathname, int flags);
+
+		[DllImport ("libc")]
+		private static extern int poll ([In, Out] PollFd[] fds, uint nfds, int timeout);
+
 		/// <summary>Posts DidUnmountNotification for each mount point that leaves the mount table.</summary>
 		private void WatchMountTable ()
 		{
+			// The kernel flags the mount table file (POLLPRI) at each change; it is read again then,
+			// and at least every 200 ms.
+			var tTable = new[] { new PollFd { Fd = open ("/proc/self/mounts", 0), Events = 2 } };
 			HashSet<string> tMounted = ReadMountPoints ();
 			while (true) {
-				Thread.Sleep (200);
+				poll (tTable, 1, 200);
 				HashSet<string> tNow = ReadMountPoints ();
 				foreach (string tGone in tMounted.Except (tNow))
 					_notificationCenter.PostNotificationName (DidUnmountNotification, this, NSMutableDictionary.FromObjectsAndKeys (new object[] { tGone }, new object[] { "NSDevicePath" }));

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 
 namespace Utilities.MacOS.Tests
 {
@@ -34,6 +36,15 @@ namespace Utilities.MacOS.Tests
 				Console.SetError(tOld);
 			}
 			return tError.ToString();
+		}
+
+		public static int FreePort()
+		{
+			var tListener = new TcpListener(IPAddress.Loopback, 0);
+			tListener.Start();
+			int tPort = ((IPEndPoint)tListener.LocalEndpoint).Port;
+			tListener.Stop();
+			return tPort;
 		}
 
 		/// <summary>Runs a command and returns its standard output.</summary>
