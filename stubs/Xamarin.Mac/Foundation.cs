@@ -342,12 +342,13 @@ namespace Foundation
 			_source = source;
 		}
 
-		/// <summary>Fails, as the compiler would, for an empty script or unbalanced tell blocks.</summary>
+		/// <summary>Fails, as the compiler would, for an empty script or unbalanced tell blocks
+		/// (a one-line "tell ... to ..." needs no end).</summary>
 		public bool CompileAndReturnError (out NSDictionary errorInfo)
 		{
 			int tDepth = 0;
 			foreach (string tLine in (_source ?? "").Split ('\n').Select (l => l.Trim ())) {
-				if (tLine.StartsWith ("tell "))
+				if (tLine.StartsWith ("tell ") && !tLine.Contains (" to "))
 					tDepth++;
 				else if (tLine == "end tell" && --tDepth < 0)
 					break;
