@@ -3,7 +3,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Security;
+using Foundation;
 using ObjCRuntime;
 
 namespace CoreFoundation
@@ -38,7 +38,7 @@ namespace CoreFoundation
 		public IntPtr Handle {
 			get {
 				if (_handle == IntPtr.Zero)
-					_handle = Runtime.AllocText ("<string>" + SecurityElement.Escape (_absoluteUrl) + "</string>");
+					_handle = Runtime.AllocText (Plist.Write (new NSString (_absoluteUrl)));
 				return _handle;
 			}
 		}
