@@ -180,7 +180,8 @@ namespace Utilities.MacOS {
             process.ErrorDataReceived += p_ErrorDataReceived;
             Log.DebugFormat("Starting process: {0} '{1}'", process.StartInfo.FileName, process.StartInfo.Arguments);
             process.Start();
-            process.BeginOutputReadLine(); process.BeginErrorReadLine();
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
             // Blocks until the helper exits. Its exit code is not checked.
             process.WaitForExit();
 		}
@@ -216,7 +217,8 @@ namespace Utilities.MacOS {
             process.ErrorDataReceived += p_ErrorDataReceived;
             Log.DebugFormat("Starting process: {0} '{1}'", process.StartInfo.FileName, process.StartInfo.Arguments);
             process.Start();
-            process.BeginOutputReadLine(); process.BeginErrorReadLine();
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
             process.WaitForExit();
 
 		}
@@ -240,7 +242,8 @@ namespace Utilities.MacOS {
                 process.ErrorDataReceived += p_ErrorDataReceived;
                 Log.DebugFormat("Starting process: {0} '{1}'", process.StartInfo.FileName, process.StartInfo.Arguments);
                 process.Start();
-                process.BeginOutputReadLine(); process.BeginErrorReadLine();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
                 process.WaitForExit();
             }
         }
@@ -262,7 +265,8 @@ namespace Utilities.MacOS {
                 process.ErrorDataReceived += p_ErrorDataReceived;
                 Log.DebugFormat("Starting process: {0} '{1}'", process.StartInfo.FileName, process.StartInfo.Arguments);
                 process.Start();
-                process.BeginOutputReadLine(); process.BeginErrorReadLine();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
                 process.WaitForExit();
             }
         }
@@ -282,7 +286,8 @@ namespace Utilities.MacOS {
                 process.ErrorDataReceived += p_ErrorDataReceived;
                 Log.DebugFormat("Starting process: {0} '{1}'", process.StartInfo.FileName, process.StartInfo.Arguments);
                 process.Start();
-                process.BeginOutputReadLine(); process.BeginErrorReadLine();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
                 process.WaitForExit();
 
                 process = new Process();
@@ -297,7 +302,8 @@ namespace Utilities.MacOS {
                 process.ErrorDataReceived += p_ErrorDataReceived;
                 Log.DebugFormat("Starting process: {0} '{1}'", process.StartInfo.FileName, process.StartInfo.Arguments);
                 process.Start();
-                process.BeginOutputReadLine(); process.BeginErrorReadLine();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
                 process.WaitForExit();
             }
             else
@@ -312,7 +318,8 @@ namespace Utilities.MacOS {
                 process.ErrorDataReceived += p_ErrorDataReceived;
                 Log.DebugFormat("Starting process: {0} '{1}'", process.StartInfo.FileName, process.StartInfo.Arguments);
                 process.Start();
-                process.BeginOutputReadLine(); process.BeginErrorReadLine();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
                 process.WaitForExit();
             }
         }

@@ -14,10 +14,5 @@ namespace Utilities.Interfaces
 		public string FullPath { get; private set; }
 
 		public string EventType { get; private set; }
-
-		public override string ToString()
-		{
-			return string.Format("{0} {1}", EventType, RelativePath);
-		}
 	}
 }

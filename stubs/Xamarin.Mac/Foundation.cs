@@ -1,5 +1,5 @@
 // Stand-in for Xamarin.Mac's Foundation bindings (see README): the members that src/ calls,
-// working on Mono. Handles follow DESIGN.md's model: an XML property list text of the value.
+// working on Mono. Handles are an XML property list text of the value (see README).
 using System;
 using System.Collections.Generic;
 using System.IO;

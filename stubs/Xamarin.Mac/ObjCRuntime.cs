@@ -1,5 +1,5 @@
 // Stand-in for Xamarin.Mac's ObjCRuntime bindings (see README): native handles are the
-// NUL-terminated UTF-8 XML property list texts of DESIGN.md's handle model.
+// NUL-terminated UTF-8 XML property list texts of the handle model (see README).
 using System;
 using System.Globalization;
 using System.IO;

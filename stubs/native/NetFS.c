@@ -1,5 +1,5 @@
 /* Stand-in for macOS NetFS.framework (see README): NetFSMountURLSync reads its arguments from
- * their property list handles (DESIGN.md's handle model) and hands the mount on to davfs2,
+ * their property list handles (see README) and hands the mount on to davfs2,
  * "mount -t davfs URL PATH", answering its user and password prompts on standard input. */
 #include <errno.h>
 #include <signal.h>

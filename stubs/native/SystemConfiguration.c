@@ -1,5 +1,5 @@
 /* Stand-in for macOS SystemConfiguration.framework (see README): SCDynamicStoreCopyProxies
- * hands back the proxy settings as a property list text (DESIGN.md's handle model), read from
+ * hands back the proxy settings as a property list text (see README), read from
  * the plist file that UTILITIES_MACOS_PROXY_SETTINGS names; unset or missing, an empty dict. */
 #include <stdio.h>
 #include <stdlib.h>
