@@ -109,13 +109,13 @@ namespace Utilities.MacOS {
         }
 
         /// <summary>
-        /// Returns the mount point that holds the path, taken from column 9 of df -i. On failure
-        /// the input path is returned unchanged.
+        /// Returns the mount point that holds the path: column 9 of df -i to the end of the line, so
+        /// a mount point with spaces stays whole. On failure the input path is returned unchanged.
         /// </summary>
         public string getDrive(String pPath){
             try {
                 ProcessStartInfo ProcessInfo;
-                ProcessInfo = new ProcessStartInfo("/bin/sh", "-c \"df -i '" + EscapeForShellCommand(pPath) + "' | awk {' print $9 '} |sed -n 2p\"");
+                ProcessInfo = new ProcessStartInfo("/bin/sh", "-c \"df -i '" + EscapeForShellCommand(pPath) + "' | awk {' for (i = 1; i < 9; i++) sub(/^[^ ]+ +/, \\\"\\\"); print '} |sed -n 2p\"");
                 ProcessInfo.RedirectStandardOutput = true;
                 ProcessInfo.UseShellExecute = false;
 
@@ -184,6 +184,7 @@ namespace Utilities.MacOS {
             process.BeginErrorReadLine();
             // Blocks until the helper exits. Its exit code is not checked.
             process.WaitForExit();
+            process.Dispose();
 		}
 
         void p_ErrorDataReceived(object sender, System.Diagnostics.DataReceivedEventArgs e)
@@ -220,6 +221,7 @@ namespace Utilities.MacOS {
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             process.WaitForExit();
+            process.Dispose();
 
 		}
 
@@ -245,6 +247,7 @@ namespace Utilities.MacOS {
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
                 process.WaitForExit();
+                process.Dispose();
             }
         }
 
@@ -268,6 +271,7 @@ namespace Utilities.MacOS {
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
                 process.WaitForExit();
+                process.Dispose();
             }
         }
 
@@ -289,6 +293,7 @@ namespace Utilities.MacOS {
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
                 process.WaitForExit();
+                process.Dispose();
 
                 process = new Process();
                 process.StartInfo.FileName = ReadonlyHelper;
@@ -305,6 +310,7 @@ namespace Utilities.MacOS {
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
                 process.WaitForExit();
+                process.Dispose();
             }
             else
             {
@@ -321,6 +327,7 @@ namespace Utilities.MacOS {
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
                 process.WaitForExit();
+                process.Dispose();
             }
         }
         public string GetFilePathFromResources(string file){
@@ -456,8 +463,8 @@ namespace Utilities.MacOS {
                 );
                 if (renameAppleScript.CompileAndReturnError(out err)) {
                     renameAppleScript.ExecuteAndReturnError(out err);//execute
-                    // Returns true once the script compiles, even if running it fails.
-                    return true;
+                    // Returns true only when running the script gave no error either.
+                    return err == null;
                 }
                 return false;
             }

@@ -59,6 +59,12 @@ namespace Utilities.MacOS
                 if (System.IO.Directory.Exists(_strWatchPath))
                 {
                     Console.WriteLine("Creating new FSEventStream: latency={0}, path={1}", _tsEventLatency, _strWatchPath);
+                    // A repeated init releases the previous stream, so only the new one reports.
+                    if (_objEventStream != null)
+                    {
+                        _objEventStream.Events -= OnFSEventStreamEvents;
+                        _objEventStream.Dispose();
+                    }
                     _objEventStream = new FSEventStream(new[] { _strWatchPath }, _tsEventLatency, FSEventStreamCreateFlags.FileEvents);
                     _objEventStream.Events += OnFSEventStreamEvents;
                     _blnKeepRunning = true;
@@ -203,6 +209,10 @@ namespace Utilities.MacOS
 
             if (enmFlags.HasFlag(FSEventStreamEventFlags.ItemChangeOwner))
                 return new FilesystemEvent(GetRelativePath(strPath), pFilesystemEvent.Path, EVENTTYPE_PROPERTIESUPDATED);
+
+            // Contents edited in place carry only the modified flag.
+            if (enmFlags.HasFlag(FSEventStreamEventFlags.ItemModified))
+                return new FilesystemEvent(GetRelativePath(strPath), pFilesystemEvent.Path, EVENTTYPE_DATAUPDATED);
             /* Ignore the other one's for now */
             return null;
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
+using System.Web;
 using CoreFoundation;
 using Foundation;
 using log4net;
@@ -295,20 +296,22 @@ namespace Utilities.MacOS
 		/// <param name="url">URL.</param>
 		/// <param name="host">Host.</param>
 		private string findProxiesForURL(String pac, String url, String host) {
-			// Downloads the script, appends a FindProxyForURL call with the address and host, and
-			// evaluates the whole text in a WebView. The result is taken from the last expression.
+			// Downloads the script, appends a FindProxyForURL call with the address and host as
+			// escaped string literals, and evaluates the whole text in a WebView. The result is taken
+			// from the last expression.
 			try {
 				// Get Proxy auto config configuration file content
 				String tAutoConfigurationFile = getAutoConfigurationFile(pac);
 				
 				// now that we got the configuration, let's get the proxy info
-				String tEvalResult = tAutoConfigurationFile + " FindProxyForURL(\"" + url + "\", \"" + host + "\");";
+				String tEvalResult = tAutoConfigurationFile + " FindProxyForURL(\"" + HttpUtility.JavaScriptStringEncode(url) + "\", \"" + HttpUtility.JavaScriptStringEncode(host) + "\");";
 				
 				// A WebView is used only as a JavaScript engine to run the script.
-				WebView tWebView = new WebView();
+				using (WebView tWebView = new WebView()) {
 				
-				NSObject tEvalObject = tWebView.WindowScriptObject.EvaluateWebScript(tEvalResult);
-				return (NSString)tEvalObject;
+					NSObject tEvalObject = tWebView.WindowScriptObject.EvaluateWebScript(tEvalResult);
+					return (NSString)tEvalObject;
+				}
 			} catch (System.Exception e) {
 				throw new Exception("Couldn't retrieve proxy from PAC file.", e);
 			}
@@ -332,15 +335,17 @@ namespace Utilities.MacOS
 				tRequest.AllowAutoRedirect = true;
 
 				// Get the response.
-				HttpWebResponse tResponse = (HttpWebResponse)tRequest.GetResponse();
+				using (HttpWebResponse tResponse = (HttpWebResponse)tRequest.GetResponse()) {
 
-				// Get the stream containing content returned by the server.
-				System.IO.Stream tDataStream = tResponse.GetResponseStream();
+					// Get the stream containing content returned by the server.
+					System.IO.Stream tDataStream = tResponse.GetResponseStream();
 
-				// Notice the encoding type to decode HTML content string
-				System.IO.StreamReader tReader = new System.IO.StreamReader(tDataStream, System.Text.Encoding.GetEncoding(1252));
+					// Notice the encoding type to decode HTML content string
+					using (System.IO.StreamReader tReader = new System.IO.StreamReader(tDataStream, System.Text.Encoding.GetEncoding(1252))) {
 				
-				return (tReader.ReadToEnd());
+						return (tReader.ReadToEnd());
+					}
+				}
 			} catch (System.Exception e) {
 				throw new Exception(String.Format("Couldn't retrieve contents of PAC file located at '{0}'", pURL), e);
 			}

@@ -77,7 +77,7 @@ namespace Utilities.MacOS
 
 			IntPtr array;
 			int result = NetFSMountURLSync (url.Handle, mntPoint.Handle, user.Handle, pwd.Handle, open_options.Handle, mount_options.Handle, out array);
-			mtPoints = Runtime.GetNSObject<NSArray> (array);
+			mtPoints = Runtime.GetNSObject<NSArray> (array, true);
 			return result;
 		}
 		
@@ -131,10 +131,12 @@ namespace Utilities.MacOS
 				// Remove ACL first
 				Process tProcess1 = Process.Start(new ProcessStartInfo("chmod", String.Format("-N {0}", quoteArgument(_strVolumePath))) { UseShellExecute = false });
 				tProcess1.WaitForExit();
+				tProcess1.Dispose();
 				
 				// Set 777 permissions
 				Process tProcess2 = Process.Start(new ProcessStartInfo("chmod", String.Format("777 {0}" , quoteArgument(_strVolumePath))) { UseShellExecute = false });
 				tProcess2.WaitForExit();
+				tProcess2.Dispose();
 				
 				return (true);
 			} catch (Exception) {

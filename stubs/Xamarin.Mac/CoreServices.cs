@@ -81,13 +81,19 @@ namespace CoreServices
 				var tWatcher = new System.IO.FileSystemWatcher (tPath) { IncludeSubdirectories = true };
 				tWatcher.Created += (s, e) => Add (e.FullPath, FSEventStreamEventFlags.ItemCreated);
 				tWatcher.Deleted += (s, e) => Add (e.FullPath, FSEventStreamEventFlags.ItemRemoved);
-				tWatcher.Changed += (s, e) => Add (e.FullPath, FSEventStreamEventFlags.ItemModified | FSEventStreamEventFlags.ItemInodeMetaMod);
+				// Changed comes for contents and attributes alike; a watcher of attributes alone
+				// tells the two apart.
+				tWatcher.Changed += (s, e) => Add (e.FullPath, FSEventStreamEventFlags.ItemModified);
 				tWatcher.Renamed += (s, e) => {
 					Add (e.OldFullPath, FSEventStreamEventFlags.ItemRenamed);
 					Add (e.FullPath, FSEventStreamEventFlags.ItemRenamed);
 				};
 				tWatcher.EnableRaisingEvents = true;
 				_watchers.Add (tWatcher);
+				var tAttributes = new System.IO.FileSystemWatcher (tPath) { IncludeSubdirectories = true, NotifyFilter = NotifyFilters.Attributes };
+				tAttributes.Changed += (s, e) => Add (e.FullPath, FSEventStreamEventFlags.ItemInodeMetaMod);
+				tAttributes.EnableRaisingEvents = true;
+				_watchers.Add (tAttributes);
 			}
 			return true;
 		}
@@ -101,7 +107,13 @@ namespace CoreServices
 					_directories.Add (path);
 				else
 					_directories.Remove (path);
-				_pending.Add (new FSEvent { Path = path, Flags = flags | (tIsDir ? FSEventStreamEventFlags.ItemIsDir : FSEventStreamEventFlags.ItemIsFile) });
+				flags |= tIsDir ? FSEventStreamEventFlags.ItemIsDir : FSEventStreamEventFlags.ItemIsFile;
+				// As FSEvents does, the events of one path in a batch are joined into one.
+				int tIndex = _pending.FindIndex (e => e.Path == path);
+				if (tIndex < 0)
+					_pending.Add (new FSEvent { Path = path, Flags = flags });
+				else
+					_pending [tIndex] = new FSEvent { Path = path, Flags = flags | _pending [tIndex].Flags };
 				// The batch goes out once the latency has passed since its first event.
 				if (!_deliveryScheduled && _runLoop != null) {
 					_deliveryScheduled = true;

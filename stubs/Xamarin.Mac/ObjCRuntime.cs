@@ -28,6 +28,15 @@ namespace ObjCRuntime
 			return (T)Plist.Read (Encoding.UTF8.GetString (tBytes));
 		}
 
+		/// <summary>With owns, the caller's reference is handed over and released here.</summary>
+		public static T GetNSObject<T> (IntPtr ptr, bool owns) where T : NSObject
+		{
+			T tObject = GetNSObject<T> (ptr);
+			if (owns && ptr != IntPtr.Zero)
+				Marshal.FreeHGlobal (ptr);
+			return tObject;
+		}
+
 		internal static IntPtr AllocText (string text)
 		{
 			byte[] tBytes = Encoding.UTF8.GetBytes (text + "\0");

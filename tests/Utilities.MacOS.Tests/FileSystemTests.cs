@@ -17,6 +17,15 @@ namespace Utilities.MacOS.Tests
 			Assert.InRange(tFileSystem.getAvailableSpace(tPath), long.Parse(tDf[0]) * 1024 - 100000000, long.Parse(tDf[0]) * 1024 + 100000000);
 			Assert.Equal(100 - int.Parse(tDf[1].TrimEnd('%')), tFileSystem.getAvailableSpacePercentage(tPath));
 			Assert.Equal(tDf[2], tFileSystem.getDrive(tPath));
+			using (var tHome = new TempHome()) {
+				string tVolume = Directory.CreateDirectory(tHome.Path + "/a  volume").FullName;
+				TempHome.Run("mount", "-t tmpfs none '" + tVolume + "'");
+				try {
+					Assert.Equal(tVolume, tFileSystem.getDrive(tVolume + "/"));
+				} finally {
+					TempHome.Run("umount", "'" + tVolume + "'");
+				}
+			}
 		}
 
 		static bool ReadOnly(string pPath)

@@ -18,7 +18,8 @@ namespace Utilities.MacOS.Tests
 					lock (tSeen)
 						tSeen.Add(Thread.CurrentThread.Name + ": " + string.Join(", ", pEvents.Select(e => e.EventType + " " + e.RelativePath)));
 				};
-				pStarted = tWatcher.init(pFolder, pDelay);
+				// A second init replaces the first stream, whose one-second batches must not come.
+				pStarted = tWatcher.init(pFolder, 1) && tWatcher.init(pFolder, pDelay);
 				if (pStarted) {
 					pChanges();
 					Thread.Sleep(1500);
@@ -34,17 +35,19 @@ namespace Utilities.MacOS.Tests
 			string tFolder = Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName())).FullName;
 			File.WriteAllText(tFolder + "/keep.txt", "a");
 			File.WriteAllText(tFolder + "/gone.txt", "a");
+			File.WriteAllText(tFolder + "/mode.txt", "a");
 			bool tStarted;
 			var tBatches = Watch(tFolder + "/", 60, () => {
 				File.WriteAllText(tFolder + "/new.txt", "a");
 				Directory.CreateDirectory(tFolder + "/sub");
 				File.AppendAllText(tFolder + "/keep.txt", "b");
 				File.Delete(tFolder + "/gone.txt");
+				File.SetAttributes(tFolder + "/mode.txt", FileAttributes.ReadOnly);
 			}, out tStarted);
 			Assert.True(tStarted);
 			string tBatch = Assert.Single(tBatches);
 			Assert.StartsWith("FSEventshandler [" + tFolder + "]: ", tBatch);
-			foreach (string tEvent in new[] { "New new.txt", "New sub", "PropertiesUpdated keep.txt", "Deleted gone.txt" })
+			foreach (string tEvent in new[] { "New new.txt", "New sub", "DataUpdated keep.txt", "PropertiesUpdated mode.txt", "Deleted gone.txt" })
 				Assert.Contains(tEvent, tBatch);
 			Directory.Delete(tFolder, true);
 		}
