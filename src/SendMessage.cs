@@ -32,17 +32,17 @@ namespace Utilities.MacOS
 				string overlayIdentiefier = Utilities.ShellExtensionsControl.GetOverlayIdentiefier();
 				// The "(no matches)" text in pluginkit's output means the extension is not
 				// registered.
-				bool isOverlayActive = !Installer.RunCommand("pluginkit", string.Format("-m -v -i '{0}'", (object) overlayIdentiefier), true, false).Contains("(no matches)");
+				bool isOverlayActive = !Installer.RunCommand("pluginkit", string.Format("-m -v -i '{0}'", overlayIdentiefier), true, false).Contains("(no matches)");
 				if (!isOverlayActive)
 				{
 					Utilities.ShellExtensionsControl.StartOverlay();
 				}
 
-				((NSDistributedNotificationCenter)NSDistributedNotificationCenter.DefaultCenter).PostNotificationName(string.Format("{0}.ssfo", (object) this._shellExtensionControl.GetOverlayIdentiefier()), string.Format("U{0}", (object) path));
+				((NSDistributedNotificationCenter)NSDistributedNotificationCenter.DefaultCenter).PostNotificationName(string.Format("{0}.ssfo", this._shellExtensionControl.GetOverlayIdentiefier()), string.Format("U{0}", path));
 			}
 			catch (Exception ex)
 			{
-				log.Error((object) "Could not send message to Finder:", ex);
+				log.Error("Could not send message to Finder:", ex);
 			}
 		}
 

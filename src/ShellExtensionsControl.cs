@@ -20,14 +20,14 @@ namespace Utilities.MacOS
 		{
 			// The bundle id is read once from the extension's Info.plist and then cached for the
 			// whole process. A failed read returns empty and is tried again on the next call.
-			if((string.IsNullOrEmpty(ShellExtensionsControl._identifier)))
-				ShellExtensionsControl._identifier = Installer.RunCommand ("defaults", string.Format ("read '{0}/Contents/Resources/SyncStatusFileOverlay.appex/Contents/Info' CFBundleIdentifier", (object)NSBundle.MainBundle.BundlePath), true, true);
+			if(string.IsNullOrEmpty(ShellExtensionsControl._identifier))
+				ShellExtensionsControl._identifier = Installer.RunCommand ("defaults", string.Format ("read '{0}/Contents/Resources/SyncStatusFileOverlay.appex/Contents/Info' CFBundleIdentifier", NSBundle.MainBundle.BundlePath), true, true);
 			return ShellExtensionsControl._identifier;
 		}
 
 		public void NotifNewFileserver ()
 		{
-			((NSDistributedNotificationCenter)NSDistributedNotificationCenter.DefaultCenter).PostNotificationName(string.Format("{0}.ssfo", (object) this.GetOverlayIdentiefier()), "R");
+			((NSDistributedNotificationCenter)NSDistributedNotificationCenter.DefaultCenter).PostNotificationName(string.Format("{0}.ssfo", this.GetOverlayIdentiefier()), "R");
 		}
 
 		/// <summary>
@@ -36,12 +36,12 @@ namespace Utilities.MacOS
 		/// </summary>
 		public void SendStatus (string path, Status status)
 		{
-			((NSDistributedNotificationCenter)NSDistributedNotificationCenter.DefaultCenter).PostNotificationName(string.Format("{0}.ssfo", (object) this.GetOverlayIdentiefier()), string.Format("S{0}-{1}", (object) (int) status, (object) path));
+			((NSDistributedNotificationCenter)NSDistributedNotificationCenter.DefaultCenter).PostNotificationName(string.Format("{0}.ssfo", this.GetOverlayIdentiefier()), string.Format("S{0}-{1}", (int) status, path));
 		}
 
 		public void SendPaths (string[] paths)
 		{
-			((NSDistributedNotificationCenter)NSDistributedNotificationCenter.DefaultCenter).PostNotificationName(string.Format("{0}.ssfo", (object) this.GetOverlayIdentiefier()), string.Format("P{0}", (object) string.Join(";", paths)));
+			((NSDistributedNotificationCenter)NSDistributedNotificationCenter.DefaultCenter).PostNotificationName(string.Format("{0}.ssfo", this.GetOverlayIdentiefier()), string.Format("P{0}", string.Join(";", paths)));
 		}
 
 		/// <summary>
@@ -50,7 +50,7 @@ namespace Utilities.MacOS
 		/// </summary>
 		public void SendSettings (ShellSetting[] settings)
 		{
-			((NSDistributedNotificationCenter)NSDistributedNotificationCenter.DefaultCenter).PostNotificationName(string.Format("{0}.ssfo", (object) this.GetOverlayIdentiefier()), string.Format("U{0}", (object) string.Join(";", ((IEnumerable<ShellSetting>)settings).Select<ShellSetting, string>((Func<ShellSetting, string>) (s => string.Format("{0}:{1}", (object) s.Name, (object) s.Value))))));
+			((NSDistributedNotificationCenter)NSDistributedNotificationCenter.DefaultCenter).PostNotificationName(string.Format("{0}.ssfo", this.GetOverlayIdentiefier()), string.Format("U{0}", string.Join(";", settings.Select(s => string.Format("{0}:{1}", s.Name, s.Value)))));
 		}
 
 		public void StartOverlay ()
@@ -58,18 +58,18 @@ namespace Utilities.MacOS
 			if (!Utilities.SendMessage.CanSendMessage)
 				return;
 			string overlayIdentiefier = this.GetOverlayIdentiefier();
-			string s = Installer.RunCommand("pluginkit", string.Format("-m -v -i '{0}'", (object) overlayIdentiefier), true, true);
+			string s = Installer.RunCommand("pluginkit", string.Format("-m -v -i '{0}'", overlayIdentiefier), true, true);
 			// If the extension is not registered, it is added from the app bundle. If it is
 			// registered, it is only enabled when pluginkit lists it with a leading '-'.
 			if (s.Contains("(no matches)"))
 			{
-				Installer.RunCommand("pluginkit", string.Format("-a '{0}/Contents/Resources/SyncStatusFileOverlay.appex'", (object) NSBundle.MainBundle.BundlePath), true, true);
+				Installer.RunCommand("pluginkit", string.Format("-a '{0}/Contents/Resources/SyncStatusFileOverlay.appex'", NSBundle.MainBundle.BundlePath), true, true);
 			}
 			else
 			{
 				if (!s.StartsWith("-"))
 					return;
-				Installer.RunCommand("pluginkit", string.Format("-e use -i '{0}'", (object) overlayIdentiefier), true, true);
+				Installer.RunCommand("pluginkit", string.Format("-e use -i '{0}'", overlayIdentiefier), true, true);
 			}
 		}
 
@@ -77,7 +77,7 @@ namespace Utilities.MacOS
 		{
 			if (!Utilities.SendMessage.CanSendMessage)
 				return;
-			Installer.RunCommand("pluginkit", string.Format("-e ignore -i '{0}'", (object) this.GetOverlayIdentiefier()), true, true);
+			Installer.RunCommand("pluginkit", string.Format("-e ignore -i '{0}'", this.GetOverlayIdentiefier()), true, true);
 		}
 	}
 }
