@@ -42,7 +42,7 @@ namespace Utilities.MacOS {
         /// </summary>
         public void DidUnmountHandler(Foundation.NSNotification n) {
             using (NSString DevicePath = (NSString)n.UserInfo["NSDevicePath"]) {
-                String ActualDevicePath = (String)DevicePath;
+                String ActualDevicePath = DevicePath;
                 if (ActualDevicePath.StartsWith(_strRootPath)) {
                     System.Console.WriteLine("NSWorkspaceDidUnmountNotification Received: " + ActualDevicePath);
                     if (DriveUnmounted != null) {

@@ -215,8 +215,7 @@ namespace Utilities.MacOS
 							// the settings array.
 							tStrings.Add(null);
 						} else {
-							string s1 = (string)tStr;
-							tStrings.Add(s1);
+							tStrings.Add(tStr);
 						}
 					}
 				}
