@@ -367,8 +367,8 @@ namespace Utilities.MacOS {
             // loading and applying the icon.
             using (FileStream imageStreamSource = File.Open(iconLocation, FileMode.Open)) {
                 try {
-                    NSImage manager = NSImage.FromStream(imageStreamSource);
-                    return NSWorkspace.SharedWorkspace.SetIconforFile(manager, pathWhereTheIconIsSet, NSWorkspaceIconCreationOptions.NSExcludeQuickDrawElements);
+                    NSImage image = NSImage.FromStream(imageStreamSource);
+                    return NSWorkspace.SharedWorkspace.SetIconforFile(image, pathWhereTheIconIsSet, NSWorkspaceIconCreationOptions.NSExcludeQuickDrawElements);
                 }
                 catch (Exception) {
                     Log.DebugFormat("Setting the icon[{0}] to [{1}] failed", iconLocation, pathWhereTheIconIsSet);
@@ -412,16 +412,16 @@ namespace Utilities.MacOS {
         /// <param name="args"></param>
         /// <returns></returns>
         private string StartDiskUtil(string args) {
-            ProcessStartInfo pInfo = new ProcessStartInfo() {
+            ProcessStartInfo processInfo = new ProcessStartInfo() {
                 FileName = @"diskutil",
                 Arguments = args,
                 ErrorDialog = true
             };
-            if (pInfo != null) {
-                pInfo.UseShellExecute = false;
-                pInfo.CreateNoWindow = false;
+            if (processInfo != null) {
+                processInfo.UseShellExecute = false;
+                processInfo.CreateNoWindow = false;
 
-                return this.ExecuteCommand(pInfo);
+                return this.ExecuteCommand(processInfo);
             }
             return string.Empty;
         }

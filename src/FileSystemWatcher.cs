@@ -77,7 +77,7 @@ namespace Utilities.MacOS
                         {
                             // The caller blocks on this event until the new thread has stored its
                             // run loop, so the stream is never scheduled on a null loop.
-                            using (var objE = new AutoResetEvent(false))
+                            using (var objRunLoopReady = new AutoResetEvent(false))
                             {
                                 NSThread.Start(() =>
                                 {
@@ -85,7 +85,7 @@ namespace Utilities.MacOS
                                     {
                                         NSThread.Current.Name = string.Format("FSEventshandler [{0}]", _strWatchPath);
                                         _objRunLoop = NSRunLoop.Current;
-                                        objE.Set(); // runloop initialized
+                                        objRunLoopReady.Set(); // runloop initialized
 
                                         while (_blnKeepRunning)
                                         {
@@ -110,7 +110,7 @@ namespace Utilities.MacOS
                                     }
                                 });
 
-                                objE.WaitOne();
+                                objRunLoopReady.WaitOne();
                             }
                         }
                     }

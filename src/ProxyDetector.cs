@@ -240,12 +240,12 @@ namespace Utilities.MacOS
 					// instead of failing.
 					tHost = new Uri(pUrl).Host;
 				} catch (Exception) {}
-				String tStrings = findProxiesForURL(tPac.Trim(), pUrl, tHost);
-				if (!string.IsNullOrEmpty(tStrings)) {
+				String tPacResults = findProxiesForURL(tPac.Trim(), pUrl, tHost);
+				if (!string.IsNullOrEmpty(tPacResults)) {
 					// The script result is a list separated by ';' and is read in order. For
 					// example "PROXY a:8080; DIRECT" gives a:8080. An invalid or loopback entry
 					// moves on to the next one.
-					foreach (String tPacResult in tStrings.Split(';')) {
+					foreach (String tPacResult in tPacResults.Split(';')) {
 						if (!string.IsNullOrEmpty(tPacResult) && !string.IsNullOrEmpty(tPacResult.Trim())) {
 							if (tPacResult.Trim().StartsWith("PROXY")) {
 								String tConstructedPac = tPacResult.Replace("PROXY ", string.Empty).Trim();
@@ -260,10 +260,10 @@ namespace Utilities.MacOS
 										} else {
 											log.Info(String.Format("  --> PROXY: Ignoring Loopback proxy: {0}. Try direct access.",tProxy.Address.ToString()));
 										}
-									} catch (System.Exception e4) {
+									} catch (System.Exception e) {
 										log.Error (String.Format("Exception occurred while creating WebProxy for {0}", tPacResult));
-										log.Error (e4.Message);
-										log.Info (e4.StackTrace);
+										log.Error (e.Message);
+										log.Info (e.StackTrace);
 									}
 								}
 							} else {
@@ -303,12 +303,12 @@ namespace Utilities.MacOS
 				String tAutoConfigurationFile = getAutoConfigurationFile(pac);
 				
 				// now that we got the configuration, let's get the proxy info
-				String tEvalResult = tAutoConfigurationFile + " FindProxyForURL(\"" + HttpUtility.JavaScriptStringEncode(url) + "\", \"" + HttpUtility.JavaScriptStringEncode(host) + "\");";
+				String tEvalScript = tAutoConfigurationFile + " FindProxyForURL(\"" + HttpUtility.JavaScriptStringEncode(url) + "\", \"" + HttpUtility.JavaScriptStringEncode(host) + "\");";
 				
 				// A WebView is used only as a JavaScript engine to run the script.
 				using (WebView tWebView = new WebView()) {
 				
-					NSObject tEvalObject = tWebView.WindowScriptObject.EvaluateWebScript(tEvalResult);
+					NSObject tEvalObject = tWebView.WindowScriptObject.EvaluateWebScript(tEvalScript);
 					return (NSString)tEvalObject;
 				}
 			} catch (System.Exception e) {

@@ -58,16 +58,16 @@ namespace Utilities.MacOS
 			if (!Utilities.SendMessage.CanSendMessage)
 				return;
 			string overlayIdentiefier = this.GetOverlayIdentiefier();
-			string s = Installer.RunCommand("pluginkit", string.Format("-m -v -i '{0}'", overlayIdentiefier), true, true);
+			string pluginInfo = Installer.RunCommand("pluginkit", string.Format("-m -v -i '{0}'", overlayIdentiefier), true, true);
 			// If the extension is not registered, it is added from the app bundle. If it is
 			// registered, it is only enabled when pluginkit lists it with a leading '-'.
-			if (s.Contains("(no matches)"))
+			if (pluginInfo.Contains("(no matches)"))
 			{
 				Installer.RunCommand("pluginkit", string.Format("-a '{0}/Contents/Resources/SyncStatusFileOverlay.appex'", NSBundle.MainBundle.BundlePath), true, true);
 			}
 			else
 			{
-				if (!s.StartsWith("-"))
+				if (!pluginInfo.StartsWith("-"))
 					return;
 				Installer.RunCommand("pluginkit", string.Format("-e use -i '{0}'", overlayIdentiefier), true, true);
 			}
